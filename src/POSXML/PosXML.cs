@@ -630,6 +630,31 @@ namespace BRIVONOR.POSXML
             }
         }
 
+        /// <summary>
+        /// Fills the page with an authorizer reply such as &lt;confirma&gt; "valor=10,00","nome=ANA":
+        /// each [campo] of the page becomes its valor. An empty page gives "".
+        /// </summary>
+        public string JuntaPosXmlPrintComComaDelimited(string pagina, string retReceptor)
+        {
+            if (pagina == "")
+            {
+                return "";
+            }
+            int inicio = retReceptor.IndexOf('"');
+            while (inicio != -1)
+            {
+                int fim = retReceptor.IndexOf('"', inicio + 1);
+                string item = retReceptor.Substring(inicio + 1, fim - inicio - 1);
+                int igual = item.IndexOf('=');
+                if (igual != -1)
+                {
+                    pagina = pagina.Replace("[" + item.Substring(0, igual) + "]", this.ReplaceReservedXmlCharacters(item.Substring(igual + 1)));
+                }
+                inicio = retReceptor.IndexOf('"', fim + 1);
+            }
+            return pagina;
+        }
+
         public string ReplaceReservedXmlCharacters(string source)
         {
             string str = source;

@@ -19,7 +19,7 @@ namespace BRIVONOR.TCPIP
             string error = "";
 
             XmlWALKAllInterfaces xwalkbasic = new XmlWALKAllInterfaces(pathLayoutRegras);
-            int ret=xwalkbasic.GeraRespostaAutorizador(ClienteWALKHost._OldBuffer, out buf);
+            int ret=xwalkbasic.GeraRespostaAutorizador(ClienteWALKHost._OldBuffer, ref buf);
 
             error = xwalkbasic.TraduzCodigoErro(ret);
             logger.Debug(error);

@@ -162,12 +162,12 @@ namespace BRIVONOR.UTIL
                         int timeoutosocket=0;
 
                         if (!headertamanho)
-                            resp = client.OpenSocketAndWaitBuffer(ipaut, portaaut, msgconvertida, timeout, out timeoutosocket);
+                            resp = client.OpenSocketAndWaitBuffer(ipaut, portaaut, msgconvertida, timeout, ref timeoutosocket);
                         else
-                            resp = client.OpenSocketAndWaitBufferWithHeader(ipaut, portaaut, msgconvertida, timeout, out timeoutosocket);
+                            resp = client.OpenSocketAndWaitBufferWithHeader(ipaut, portaaut, msgconvertida, timeout, ref timeoutosocket);
 
 
-                        // A timeout is shown by the out value -1 and is checked before the
+                        // A timeout is shown by the ref value -1 and is checked before the
                         // empty-reply test, so it is reported as 42 and not as 43.
                         if (timeoutosocket == -1)
                         {

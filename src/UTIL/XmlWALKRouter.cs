@@ -92,7 +92,7 @@ namespace BRIVONOR.UTIL
             {
                 
                 int timeoutosocket=0;
-                resp = client.OpenSocketAndWaitBuffer(ipaut, portaaut, buf, timeout,out timeoutosocket);
+                resp = client.OpenSocketAndWaitBuffer(ipaut, portaaut, buf, timeout,ref timeoutosocket);
 
 
                 if (timeoutosocket == -1)
