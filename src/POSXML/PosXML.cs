@@ -291,10 +291,10 @@ namespace BRIVONOR.POSXML
                 int num7 = 0;
                 while (index < num3)
                 {
-                    // Escapes are consumed from the working copy. Once none remain, the plain
-                    // chars are copied from the front one at a time.
+                    // Chars are consumed from the front of the working copy: an escape there
+                    // becomes its byte, any other char is copied as it is.
                     num7 = source.IndexOf(@"\x");
-                    if (num7 != -1)
+                    if (num7 == 0)
                     {
                         if ((source[num7] == '\\') && (source[num7 + 1] == 'x'))
                         {
