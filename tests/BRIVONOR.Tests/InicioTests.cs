@@ -7,6 +7,7 @@ using System.Linq;
 using BRIVONOR.CONFIG;
 using BRIVONOR.HARDWARE;
 using BRIVONOR.LICENCA;
+using BRIVONOR.UTIL;
 using BRIVONOR.WALK;
 using Xunit;
 
@@ -55,11 +56,30 @@ namespace BRIVONOR.Tests
             saida = Executa(pasta, out codigo);
             Assert.StartsWith("Dados de licença incorretos", saida);
             Assert.NotEqual(0, codigo);
+
+            // outra máquina, ou a data do sistema voltada para antes da última execução
+            string guid = HashAndConversionDoMac();
+            Assert.StartsWith("Hardware modificado", ExecutaComLicenca(pasta, "outra", Criptografia.Encrypt("2020-1-1", guid), out codigo));
+            Assert.NotEqual(0, codigo);
+            Assert.StartsWith("Data do sistema modificada", ExecutaComLicenca(pasta, guid, Criptografia.Encrypt("2999-1-1", guid), out codigo));
+            Assert.NotEqual(0, codigo);
+        }
+
+        private static string ExecutaComLicenca(string pasta, string guid, string dataUltimaExecucao, out int codigo)
+        {
+            ExeConfigurationFileMap mapa = new ExeConfigurationFileMap();
+            mapa.ExeConfigFilename = Path.Combine(pasta, "WALK.dll.config");
+            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(mapa, ConfigurationUserLevel.None);
+            ConfigWALKCopyrightData licenca = (ConfigWALKCopyrightData)config.GetSection("license");
+            licenca.Guid = guid;
+            licenca.DataUltimaExecucao = dataUltimaExecucao;
+            config.Save();
+            return Executa(pasta, out codigo);
         }
 
         private static string HashAndConversionDoMac()
         {
-            return BRIVONOR.UTIL.HashAndConversion.HashBase64(hardwareSerials.GetFirstMacAddress());
+            return HashAndConversion.HashBase64(hardwareSerials.GetFirstMacAddress());
         }
 
         [Fact]
