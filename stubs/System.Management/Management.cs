@@ -11,7 +11,7 @@ namespace System.Management
 {
     public class ManagementObject : IDisposable
     {
-        private readonly Dictionary<string, object> propriedades = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> propriedades;
 
         internal ManagementObject(Dictionary<string, object> valores)
         {
@@ -28,7 +28,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> objetos;
 
@@ -37,18 +37,9 @@ namespace System.Management
             objetos = lista;
         }
 
-        public int Count
-        {
-            get { return objetos.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return objetos.GetEnumerator();
-        }
-
-        public void Dispose()
-        {
         }
     }
 

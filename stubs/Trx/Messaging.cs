@@ -71,11 +71,6 @@ namespace Trx.Messaging
             get { return fields.TryGetValue(fieldNumber, out Field f) ? f : null; }
         }
 
-        public bool Contains(int fieldNumber)
-        {
-            return fields.ContainsKey(fieldNumber);
-        }
-
         public IEnumerator GetEnumerator()
         {
             return fields.Values.GetEnumerator();
@@ -116,7 +111,7 @@ namespace Trx.Messaging
             buffer = new List<byte>(bufferSize);
         }
 
-        public void Write(string data)
+        internal void Write(string data)
         {
             buffer.AddRange(FrameworkEncoding.GetInstance().Encoding.GetBytes(data));
         }
@@ -154,12 +149,12 @@ namespace Trx.Messaging
             buffer.Clear();
         }
 
-        public string GetDataAsString()
+        internal string GetDataAsString()
         {
             return FrameworkEncoding.GetInstance().Encoding.GetString(buffer.ToArray());
         }
 
-        public void Consumed(string data)
+        internal void Consumed(string data)
         {
             buffer.RemoveRange(0, Math.Min(buffer.Count, FrameworkEncoding.GetInstance().Encoding.GetByteCount(data)));
         }
