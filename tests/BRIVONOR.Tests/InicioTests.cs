@@ -63,6 +63,7 @@ namespace BRIVONOR.Tests
             Assert.NotEqual(0, codigo);
             Assert.StartsWith("Data do sistema modificada", ExecutaComLicenca(pasta, guid, Criptografia.Encrypt("2999-1-1", guid), out codigo));
             Assert.NotEqual(0, codigo);
+            Directory.Delete(pasta, true);
         }
 
         private static string ExecutaComLicenca(string pasta, string guid, string dataUltimaExecucao, out int codigo)
