@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using Microsoft.Data.Sqlite;
@@ -16,6 +17,8 @@ namespace concentrador
     public class concentradorTransacoes
     {
         private static readonly object trava = new object();
+        // bancos em que o esquema já foi aplicado neste processo
+        private static readonly HashSet<string> bancosComEsquema = new HashSet<string>();
 
         private SqliteConnection AbreConexao()
         {
@@ -26,11 +29,15 @@ namespace concentrador
             con.Open();
             lock (trava)
             {
-                string esquema = Path.Combine(Path.GetDirectoryName(typeof(concentradorTransacoes).Assembly.Location), "concentrador.sql");
-                using (SqliteCommand cmd = con.CreateCommand())
+                if (!bancosComEsquema.Contains(conexao))
                 {
-                    cmd.CommandText = File.ReadAllText(esquema);
-                    cmd.ExecuteNonQuery();
+                    string esquema = Path.Combine(Path.GetDirectoryName(typeof(concentradorTransacoes).Assembly.Location), "concentrador.sql");
+                    using (SqliteCommand cmd = con.CreateCommand())
+                    {
+                        cmd.CommandText = File.ReadAllText(esquema);
+                        cmd.ExecuteNonQuery();
+                    }
+                    bancosComEsquema.Add(conexao);
                 }
             }
             return con;
