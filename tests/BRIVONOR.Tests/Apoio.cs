@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using BRIVONOR.TCPIP;
 using Xunit;
 
@@ -68,6 +70,28 @@ namespace BRIVONOR.Tests
             {
                 sim.Stop();
             }
+        }
+
+        /// <summary>
+        /// Autorizador do teste: lê uma requisição e responde o que responde() der (null: não
+        /// responde até o fim do teste); dá a requisição.
+        /// </summary>
+        public static Task<string> Autorizador(TcpListener l, Func<string, string> responde)
+        {
+            return Task.Run(() =>
+            {
+                TcpClient c = l.AcceptTcpClient();
+                byte[] buf = new byte[4096];
+                int n = c.GetStream().Read(buf, 0, buf.Length);
+                string req = Encoding.ASCII.GetString(buf, 0, n);
+                string resp = responde(req);
+                if (resp != null)
+                {
+                    c.GetStream().Write(Encoding.ASCII.GetBytes(resp));
+                    c.Close();
+                }
+                return req;
+            });
         }
 
         /// <summary>

@@ -65,28 +65,6 @@ namespace BRIVONOR.Tests
             Assert.Equal(" Expression em formato incorreto ", e.Message);
         }
 
-        /// <summary>
-        /// Autorizador ISO 8583 do teste: lê uma requisição e responde o que responde() der
-        /// (null: não responde até o fim do teste).
-        /// </summary>
-        private Task<string> Autorizador(TcpListener l, Func<string, string> responde)
-        {
-            return Task.Run(() =>
-            {
-                TcpClient c = l.AcceptTcpClient();
-                byte[] buf = new byte[4096];
-                int n = c.GetStream().Read(buf, 0, buf.Length);
-                string req = Encoding.ASCII.GetString(buf, 0, n);
-                string resp = responde(req);
-                if (resp != null)
-                {
-                    c.GetStream().Write(Encoding.ASCII.GetBytes(resp));
-                    c.Close();
-                }
-                return req;
-            });
-        }
-
         private static string RegraISO(int porta, string retorno, string timeout = "5000", string corpo = "")
         {
             return "<regra id=\"1\" tipo=\"walkisotranslator\" delimitador=\",\" indexdelimitado=\"0\" comparacaoparcial=\"false\" bufvalue=\"ISO\" ip=\"127.0.0.1\" porta=\"" + porta +
@@ -111,7 +89,7 @@ namespace BRIVONOR.Tests
             string nsu = new Random().Next(100000, 999999).ToString();
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            Task<string> autorizador = Autorizador(l, req =>
+            Task<string> autorizador = Apoio.Autorizador(l, req =>
             {
                 Iso8583Message m = Interpreta(req);
                 Iso8583Message r = new Iso8583Message(m.MessageTypeIdentifier + 10);
@@ -164,7 +142,7 @@ namespace BRIVONOR.Tests
             string nsu = new Random().Next(100000, 999999).ToString();
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            Task<string> autorizador = Autorizador(l, req => "");
+            Task<string> autorizador = Apoio.Autorizador(l, req => "");
             try
             {
                 WALKHost.EVENTOCLIENTGUI evento;
@@ -186,7 +164,7 @@ namespace BRIVONOR.Tests
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            Autorizador(l, req => null);
+            Apoio.Autorizador(l, req => null);
             try
             {
                 WALKHost.EVENTOCLIENTGUI evento;

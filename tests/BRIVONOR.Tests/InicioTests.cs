@@ -43,9 +43,7 @@ namespace BRIVONOR.Tests
             foreach (string arquivo in Directory.GetFiles(AppContext.BaseDirectory).Where(a => a.EndsWith(".dll") || Path.GetFileName(a).StartsWith("WALK.")))
                 File.Copy(arquivo, Path.Combine(pasta, Path.GetFileName(arquivo)));
             // sem a licença que uma execução anterior do programa tenha gravado no config
-            ExeConfigurationFileMap mapa = new ExeConfigurationFileMap();
-            mapa.ExeConfigFilename = Path.Combine(pasta, "WALK.dll.config");
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(mapa, ConfigurationUserLevel.None);
+            Configuration config = ConfigDaCopia(pasta);
             config.Sections.Remove("license");
             config.Save();
             int codigo;
@@ -66,11 +64,16 @@ namespace BRIVONOR.Tests
             Directory.Delete(pasta, true);
         }
 
-        private static string ExecutaComLicenca(string pasta, string guid, string dataUltimaExecucao, out int codigo)
+        private static Configuration ConfigDaCopia(string pasta)
         {
             ExeConfigurationFileMap mapa = new ExeConfigurationFileMap();
             mapa.ExeConfigFilename = Path.Combine(pasta, "WALK.dll.config");
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(mapa, ConfigurationUserLevel.None);
+            return ConfigurationManager.OpenMappedExeConfiguration(mapa, ConfigurationUserLevel.None);
+        }
+
+        private static string ExecutaComLicenca(string pasta, string guid, string dataUltimaExecucao, out int codigo)
+        {
+            Configuration config = ConfigDaCopia(pasta);
             ConfigWALKCopyrightData licenca = (ConfigWALKCopyrightData)config.GetSection("license");
             licenca.Guid = guid;
             licenca.DataUltimaExecucao = dataUltimaExecucao;

@@ -74,16 +74,7 @@ namespace BRIVONOR.Tests
             TcpListener autorizador = new TcpListener(IPAddress.Loopback, 0);
             autorizador.Start();
             int porta = ((IPEndPoint)autorizador.LocalEndpoint).Port;
-            Task<string> servidor = Task.Run(() =>
-            {
-                using (TcpClient c = autorizador.AcceptTcpClient())
-                {
-                    byte[] buf = new byte[1024];
-                    int n = c.GetStream().Read(buf, 0, buf.Length);
-                    c.GetStream().Write(Encoding.ASCII.GetBytes("APROVADO"));
-                    return Encoding.ASCII.GetString(buf, 0, n);
-                }
-            });
+            Task<string> servidor = Apoio.Autorizador(autorizador, req => "APROVADO");
             try
             {
                 WALKHost.EVENTOCLIENTGUI evento;
