@@ -77,7 +77,7 @@ namespace concentrador
         }
 
         /// <summary>
-        /// apenasDetalhe false: atualiza a transação (pelo NSU e terminal) com o status e o código
+        /// apenasDetalhe false: atualiza a última transação do NSU e terminal com o status e o código
         /// de resposta (campo 39) da resposta; true: grava a mensagem na tabela de detalhe.
         /// </summary>
         public void AtualizaTransacao(Iso8583Message message, int status, bool apenasDetalhe)
@@ -86,7 +86,7 @@ namespace concentrador
                 Executa("INSERT INTO transacao_detalhe (mti, nsu, terminal, valor, status, mensagem, datahora) VALUES ($mti, $nsu, $terminal, $valor, $status, $mensagem, $datahora)",
                     message, status, message.ToString());
             else
-                Executa("UPDATE transacao SET status = $status, codigoresposta = $codigoresposta WHERE nsu = $nsu AND terminal = $terminal",
+                Executa("UPDATE transacao SET status = $status, codigoresposta = $codigoresposta WHERE id = (SELECT MAX(id) FROM transacao WHERE nsu = $nsu AND terminal = $terminal)",
                     message, status, null);
         }
 

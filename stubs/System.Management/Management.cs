@@ -108,7 +108,8 @@ namespace System.Management
                 if (Path.GetFileName(dir) == "lo" || string.IsNullOrEmpty(mac) || mac == "00:00:00:00:00:00")
                     continue;
                 Dictionary<string, object> v = new Dictionary<string, object>();
-                v["IPEnabled"] = Le(Path.Combine(dir, "operstate")) == "up";
+                // habilitado para IP: a interface está ativa (IFF_UP), com ou sem cabo
+                v["IPEnabled"] = (Convert.ToInt32(Le(Path.Combine(dir, "flags")), 16) & 1) != 0;
                 v["MacAddress"] = mac.ToUpperInvariant();
                 lista.Add(new ManagementObject(v));
             }

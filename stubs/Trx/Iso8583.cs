@@ -1,5 +1,6 @@
 // Substituto da biblioteca Trx: mensagem ISO 8583 e formatador ISO 8583:1987 em ASCII.
 using System;
+using System.Linq;
 using System.Text;
 using Trx.Messaging;
 
@@ -97,7 +98,7 @@ namespace Trx.Messaging.Iso8583
                     string valor = Le(dados, ref pos, tamanho, tipos[campo]);
                     Message sub = subMensagem[campo] ? LeSubMensagem(valor) : null;
                     if (sub != null)
-                        iso.Fields.Add(campo, sub);
+                        iso.Fields.Add(campo, sub, valor);
                     else
                         iso.Fields.Add(campo, valor);
                 }
@@ -185,6 +186,7 @@ namespace Trx.Messaging.Iso8583
 
         /// <summary>
         /// Dá null quando o valor não é uma sequência completa de subcampos (campo de texto).
+        /// O cabeçalho de cada subcampo (número e tamanho) só vale com 5 dígitos.
         /// </summary>
         private static Message LeSubMensagem(string valor)
         {
@@ -192,11 +194,12 @@ namespace Trx.Messaging.Iso8583
             int pos = 0;
             while (pos < valor.Length)
             {
-                int numero, tamanho;
-                if (pos + 5 > valor.Length || !int.TryParse(valor.Substring(pos, 2), out numero) ||
-                    !int.TryParse(valor.Substring(pos + 2, 3), out tamanho) || pos + 5 + tamanho > valor.Length)
+                if (pos + 5 > valor.Length || !valor.Substring(pos, 5).All(char.IsAsciiDigit))
                     return null;
-                sub.Fields.Add(numero, valor.Substring(pos + 5, tamanho));
+                int tamanho = Convert.ToInt32(valor.Substring(pos + 2, 3));
+                if (pos + 5 + tamanho > valor.Length)
+                    return null;
+                sub.Fields.Add(Convert.ToInt32(valor.Substring(pos, 2)), valor.Substring(pos + 5, tamanho));
                 pos += 5 + tamanho;
             }
             return pos == 0 ? null : sub;

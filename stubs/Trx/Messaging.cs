@@ -21,16 +21,19 @@ namespace Trx.Messaging
 
     /// <summary>
     /// Campo de uma mensagem: um texto, ou uma sub-mensagem (Value é então a Message interna).
+    /// Uma sub-mensagem interpretada guarda o texto como veio, que ToString() dá.
     /// </summary>
     public class Field
     {
         private readonly int fieldNumber;
         private readonly object value;
+        private readonly string texto;
 
-        public Field(int fieldNumber, object value)
+        public Field(int fieldNumber, object value, string texto = null)
         {
             this.fieldNumber = fieldNumber;
             this.value = value;
+            this.texto = texto;
         }
 
         public int FieldNumber
@@ -45,7 +48,7 @@ namespace Trx.Messaging
 
         public override string ToString()
         {
-            return value == null ? "" : value.ToString();
+            return texto ?? (value == null ? "" : value.ToString());
         }
     }
 
@@ -61,6 +64,11 @@ namespace Trx.Messaging
         public void Add(int fieldNumber, Message value)
         {
             fields[fieldNumber] = new Field(fieldNumber, value);
+        }
+
+        internal void Add(int fieldNumber, Message value, string texto)
+        {
+            fields[fieldNumber] = new Field(fieldNumber, value, texto);
         }
 
         /// <summary>

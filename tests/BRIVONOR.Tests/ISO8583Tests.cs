@@ -55,6 +55,15 @@ namespace BRIVONOR.Tests
             string texto = t.Converter(translator.TIPOPROTOCOLO.ISO8583, translator.TIPOPROTOCOLO.FORMATTEDSTRING, Formata(resposta),
                 "<erro> \"cod={39}\",\"valor={4}\",\"msg={s=63:1}\",\"aut={38}\"", formatter);
             Assert.Equal("<erro> \"cod=05\",\"valor=000000001050\",\"msg=NEGADA\",\"aut= \"", texto);
+
+            // texto em 63 vai e volta como veio; o que também se lê como subcampos dá a sub-mensagem em {s=63:n}
+            string comTexto = t.Converter(translator.TIPOPROTOCOLO.COMMADELIMITED, translator.TIPOPROTOCOLO.ISO8583,
+                "0120,000126,TERM0001,10-10-2025", "{i=0}{1=11}{2=41}{3=63}", formatter);
+            Assert.Equal("000126;10-10-2025", t.Converter(translator.TIPOPROTOCOLO.ISO8583, translator.TIPOPROTOCOLO.FORMATTEDSTRING,
+                comTexto, "{11};{63}", formatter));
+            resposta.Fields.Add(63, "01002AB");
+            Assert.Equal("01002AB;AB", t.Converter(translator.TIPOPROTOCOLO.ISO8583, translator.TIPOPROTOCOLO.FORMATTEDSTRING,
+                Formata(resposta), "{63};{s=63:1}", formatter));
         }
 
         [Fact]
@@ -89,29 +98,33 @@ namespace BRIVONOR.Tests
             string nsu = new Random().Next(100000, 999999).ToString();
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            Task<string> autorizador = Apoio.Autorizador(l, req =>
+            Func<string, Func<string, string>> autoriza = codigo => req =>
             {
                 Iso8583Message m = Interpreta(req);
                 Iso8583Message r = new Iso8583Message(m.MessageTypeIdentifier + 10);
                 r.Fields.Add(11, m.Fields[11].ToString());
                 r.Fields.Add(41, m.Fields[41].ToString());
-                r.Fields.Add(39, "00");
+                r.Fields.Add(39, codigo);
                 Message sub = new Message();
                 sub.Fields.Add(1, "APROVADA");
                 r.Fields.Add(63, sub);
                 return Formata(r);
-            });
+            };
             try
             {
                 WALKHost.EVENTOCLIENTGUI evento;
                 string erros;
-                string resp = Apoio.Simula(RegraISO(((IPEndPoint)l.LocalEndpoint).Port,
-                    "&lt;confirma&gt; &quot;cod={39}&quot;,&quot;msg={s=63:1}&quot;,&quot;bit=BIT1[DOK]&quot;,&quot;lista=SPLIT[xA@B]&quot;"),
-                    "ISO,0200,7.00,T1," + nsu, out evento, out erros);
+                string regra = RegraISO(((IPEndPoint)l.LocalEndpoint).Port,
+                    "&lt;confirma&gt; &quot;cod={39}&quot;,&quot;msg={s=63:1}&quot;,&quot;bit=BIT1[DOK]&quot;,&quot;lista=SPLIT[xA@B]&quot;");
+                Apoio.Autorizador(l, autoriza("05"));
+                Apoio.Simula(regra, "ISO,0200,7.00,T1," + nsu, out evento, out erros);
+                // o mesmo NSU de novo: só a última transação dele é atualizada
+                Task<string> autorizador = Apoio.Autorizador(l, autoriza("00"));
+                string resp = Apoio.Simula(regra, "ISO,0200,7.00,T1," + nsu, out evento, out erros);
                 Assert.Equal("<confirma> \"cod=00\",\"msg=APROVADA\",\"bit=1\",\"lista_0=A\",\"lista_1=B\",\"msgDisplay=OK\"", resp);
                 Assert.Equal(WALKHost.EVENTOCLIENTGUI.DESCONECTADO, evento);
                 Assert.Equal("000000000700", Interpreta(autorizador.Result).Fields[4].ToString());
-                Assert.Equal(77L, Consulta("SELECT status FROM transacao WHERE nsu = $nsu AND terminal = '000000T1' AND codigoresposta = '00'", nsu));
+                Assert.Equal("0/05,77/00", Consulta("SELECT group_concat(status || '/' || codigoresposta) FROM (SELECT * FROM transacao WHERE nsu = $nsu AND terminal = '000000T1' ORDER BY id)", nsu));
             }
             finally
             {
