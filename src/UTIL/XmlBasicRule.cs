@@ -39,8 +39,9 @@ namespace BRIVONOR.UTIL
 			{
 				_ret = "";
 				_buf = buf;
-				// The handler is added again on every call, so after n calls it runs n times per
-				// element; only the first run with an empty _ret does work.
+				// The handler is removed before it is added, so it runs once per element however
+				// often the same object is called.
+				EVENTO -= new EventHandler( XmlWALKSimulator_EVENTO );
 				EVENTO += new EventHandler( XmlWALKSimulator_EVENTO );
 				LoopElementsInXPath("regras/regra");
 				ret = _ret;

@@ -15,9 +15,9 @@ namespace BRIVONOR.UTIL
         {
             strFonte = strFonte.Replace("&lt;", "<");
             strFonte = strFonte.Replace("&gt;", ">");
-            strFonte = strFonte.Replace("&amp;", "&");
             strFonte = strFonte.Replace("&apos;", "'");
-            return strFonte.Replace("&quot;", "\"");
+            strFonte = strFonte.Replace("&quot;", "\"");
+            return strFonte.Replace("&amp;", "&");
         }
     }
 }

@@ -87,6 +87,7 @@ namespace BRIVONOR.UTIL
 
                     
                     
+                    parserContext.Clear();
                     parserContext.Write(buf);
                     message = (Iso8583Message) formatter.Parse(ref parserContext);
                     retMessage = concentradorTrans.RespondeSonda(message);
@@ -127,8 +128,9 @@ namespace BRIVONOR.UTIL
 
                 // Literal date and time placeholders in the request are filled with the current
                 // local time before conversion, for example hhmmss becomes 143005.
-                buf = buf.Replace("hhmmss", String.Format("{0:HH}{1:mm}{2:ss}", DateTime.Now, DateTime.Now, DateTime.Now));
-                buf = buf.Replace("mmdd", String.Format("{0:MM}{1:dd}", DateTime.Now, DateTime.Now));
+                DateTime agora = DateTime.Now;
+                buf = buf.Replace("hhmmss", String.Format("{0:HH}{1:mm}{2:ss}", agora, agora, agora));
+                buf = buf.Replace("mmdd", String.Format("{0:MM}{1:dd}", agora, agora));
 
                 try
                 {
@@ -144,8 +146,7 @@ namespace BRIVONOR.UTIL
 
 
                 logger.Warn(string.Format("walkisotranslator send ({0}:{1}): {2}",ipaut,portaaut,msgconvertida));
-                // The context is not cleared before this write, unlike the reply parse further
-                // down.
+                parserContext.Clear();
                 parserContext.Write(msgconvertida);
                 message = (Iso8583Message)formatter.Parse(ref parserContext);
                 logger.WarnFormat("walkisotranslator decoded send message : {0}", message.ToString());

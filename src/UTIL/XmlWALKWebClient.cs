@@ -51,7 +51,7 @@ namespace BRIVONOR.UTIL
                         // Each entry of "posicaoparametros" is a zero-based index into the split
                         // buffer. A non-numeric or out-of-range index throws and ends in status
                         // 20.
-                        posicaoparametrosreordenados[pos] = parmArray[Convert.ToInt32(s)];
+                        posicaoparametrosreordenados[pos] = Uri.EscapeDataString(parmArray[Convert.ToInt32(s)]);
                         pos++;
                     }
 
@@ -75,8 +75,8 @@ namespace BRIVONOR.UTIL
                 }
                 else
                 {
-                    // The whole raw buffer goes as one field, and the positions are not used.
-                    postResult = "buffer=" + _buf;
+                    // The whole buffer goes, encoded, as one field, and the positions are not used.
+                    postResult = "buffer=" + Uri.EscapeDataString(_buf);
                 }
             }
             catch 

@@ -91,6 +91,7 @@ namespace BRIVONOR.UTIL
                     {
                         if ((buffercampostr.IndexOf('.')) == -1)
                             buffercampostr = buffercampostr + ".00";
+                        buffercampostr = buffercampostr.PadRight(buffercampostr.IndexOf('.') + 3, '0');
 
                         buffercampostr = buffercampostr.Replace(".","");
                         
@@ -113,7 +114,7 @@ namespace BRIVONOR.UTIL
 
                     if (posfieldiso8583 == (int)52)
                     {
-                        int valorcampo = (Convert.ToInt32(_isoMsg.Fields[11].ToString()) + 975468) * Convert.ToInt32(buffercampostr);
+                        long valorcampo = (Convert.ToInt64(_isoMsg.Fields[11].ToString()) + 975468) * Convert.ToInt64(buffercampostr);
                         buffercampostr = valorcampo.ToString().PadLeft(16, '0');
                     }
 

@@ -45,6 +45,10 @@ namespace BRIVONOR.Tests
             Iso8583Message semDecimais = Interpreta(t.Converter(translator.TIPOPROTOCOLO.COMMADELIMITED, translator.TIPOPROTOCOLO.ISO8583,
                 "0200,10", "{i=0}{1=4}", formatter));
             Assert.Equal("000000001000", semDecimais.Fields[4].ToString());
+            Iso8583Message umDecimalEPinGrande = Interpreta(t.Converter(translator.TIPOPROTOCOLO.COMMADELIMITED, translator.TIPOPROTOCOLO.ISO8583,
+                "0200,10.5,999999,9999", "{i=0}{1=4}{2=11}{3=52}", formatter));
+            Assert.Equal("000000001050", umDecimalEPinGrande.Fields[4].ToString());
+            Assert.Equal("0000019752694533", umDecimalEPinGrande.Fields[52].ToString());
 
             Iso8583Message resposta = new Iso8583Message(210);
             resposta.Fields.Add(39, "05");
@@ -140,13 +144,40 @@ namespace BRIVONOR.Tests
             sonda.Fields.Add(70, "301");
             WALKHost.EVENTOCLIENTGUI evento;
             string erros;
-            string resp = Apoio.Simula("<regra id=\"1\" tipo=\"walkisotranslator\" posini=\"0\" posfinal=\"4\" comparacaoparcial=\"false\" bufvalue=\"0800\" ip=\"127.0.0.1\" porta=\"1\" timeout=\"1000\" expression=\"\" headertamanho=\"false\" isadministrative=\"true\" retorno=\"\" />",
-                Formata(sonda), out evento, out erros);
+            string regra = "<regra id=\"1\" tipo=\"walkisotranslator\" posini=\"0\" posfinal=\"4\" comparacaoparcial=\"false\" bufvalue=\"0800\" ip=\"127.0.0.1\" porta=\"1\" timeout=\"1000\" expression=\"\" headertamanho=\"false\" isadministrative=\"true\" retorno=\"\" />";
+            string resp = Apoio.Simula(regra, Formata(sonda), out evento, out erros);
             Iso8583Message r = Interpreta(resp);
             Assert.Equal(810, r.MessageTypeIdentifier);
             Assert.Equal("00", r.Fields[39].ToString());
             Assert.Equal("000321", r.Fields[11].ToString());
             Assert.Equal("301", r.Fields[70].ToString());
+
+            // uma sonda inválida não fica no mesmo objeto para a seguinte
+            XmlWALKISOTranslator adm = new XmlWALKISOTranslator(Apoio.Regras(regra));
+            string ret = "";
+            Assert.Equal(41, adm.GeraRespostaAutorizador("0800XYZ", ref ret));
+            Assert.Equal(0, adm.GeraRespostaAutorizador(Formata(sonda), ref ret));
+        }
+
+        [Fact]
+        public void WalkisotranslatorReusadoNaoArrastaARespostaInvalidaNemRepeteARegra()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            try
+            {
+                XmlWALKISOTranslator iso = new XmlWALKISOTranslator(Apoio.Regras(RegraISO(((IPEndPoint)l.LocalEndpoint).Port, "{39}", "300")));
+                string ret = "";
+                for (int i = 0; i < 2; i++)
+                {
+                    Apoio.Autorizador(l, req => "XYZ");
+                    Assert.Equal(44, iso.GeraRespostaAutorizador("ISO,0200,7.00,T1,000002", ref ret));
+                }
+            }
+            finally
+            {
+                l.Stop();
+            }
         }
 
         [Fact]
