@@ -110,8 +110,7 @@ namespace BRIVONOR.POSXML
 
         /// <summary>
         /// Appends the name of every top-level page to tags, comma-separated, and returns the page
-        /// count. With zero pages and an empty tags, the trailing-comma removal gets index -1 and
-        /// throws.
+        /// count.
         /// </summary>
         public int AnalisaTagsPosXML(string caminhoApp, ref string tags)
         {
@@ -145,7 +144,8 @@ namespace BRIVONOR.POSXML
                 num2++;
             }
             // Drops the trailing comma added after the last page name.
-            tags = tags.Remove(tags.Length - 1);
+            if (num2 > 0)
+                tags = tags.Remove(tags.Length - 1);
             return num2;
         }
 
@@ -414,9 +414,9 @@ namespace BRIVONOR.POSXML
                     }
                     if (type == 1)
                     {
-                        // The check runs before the increment, so 257 string variables are
-                        // accepted before this throws.
-                        if (this.numVariablesString > 0x100)
+                        // The check runs before the increment, so the 257th string variable
+                        // throws.
+                        if (this.numVariablesString >= 0x100)
                         {
                             string message = "Max number of variables string exceeded in the variable '{0}'! (Int:{1} String:{2} Total:{3} of {4})";
                             object[] args = new object[] { _variable, this.numVariablesInteger, this.numVariablesString, this.numVariablesInteger + this.numVariablesString, 0x1ff };
@@ -497,8 +497,6 @@ namespace BRIVONOR.POSXML
         /// </summary>
         public string[] OpenFileArray(string filename, Stream _rstr)
         {
-            // Reaching 65535 lines without end of file overflows this buffer, because the limit
-            // check compares against 0x10000 after writing.
             string[] strArray = new string[0xffff];
             FileInfo info = null;
             StreamReader reader = null;
@@ -519,7 +517,7 @@ namespace BRIVONOR.POSXML
                 while (strArray[index - 1] != null)
                 {
                     strArray[index++] = reader.ReadLine();
-                    if (index >= 0x10000)
+                    if (index >= 0xffff)
                     {
                         break;
                     }
@@ -567,7 +565,7 @@ namespace BRIVONOR.POSXML
                 while (strArray[index - 1] != null)
                 {
                     strArray[index++] = reader.ReadLine();
-                    if (index >= 0x10000)
+                    if (index >= 0xffff)
                     {
                         break;
                     }
@@ -809,9 +807,9 @@ namespace BRIVONOR.POSXML
                             }
                             else
                             {
-                                // An element without attributes is always self-closed, whatever
-                                // its code.
-                                builder.Append(string.Format("<{0} />", newElementName));
+                                // An element without attributes is self-closed unless the source
+                                // gives it an end tag, which is written when it is read.
+                                builder.Append(string.Format(reader.IsEmptyElement ? "<{0} />" : "<{0}>", newElementName));
                             }
                         }
                         break;
