@@ -26,7 +26,7 @@ namespace BRIVONOR.TCPIP
             IPAddress ipAddr = he.AddressList[0];
             IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, porta);
 
-            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket sock = new Socket(ipAddr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             sock.Connect(ipEndPoint);
 
             byte[] bytesToSend = null;
@@ -47,6 +47,7 @@ namespace BRIVONOR.TCPIP
             }
 
             int i = sock.Send(bytesToSend);
+            sock.Close();
             return i;
         }
 
@@ -58,7 +59,8 @@ namespace BRIVONOR.TCPIP
 
         /// <summary>
         /// The timeout is in milliseconds, and zero keeps the socket default. On timeout, iRet
-        /// becomes -1 and an empty string is returned. Any other socket error is rethrown.
+        /// becomes -1 and an empty string is returned; a peer that closes without replying also
+        /// gives an empty string. Any other socket error is rethrown.
         /// </summary>
         public string OpenSocketAndWaitBuffer(string ip, int porta, string buffer, int timeout, ref int iRet)
         {
@@ -71,7 +73,7 @@ namespace BRIVONOR.TCPIP
             IPHostEntry he = Dns.GetHostEntry(ip);
             IPAddress ipAddr = he.AddressList[0];
             IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, porta);
-            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket sock = new Socket(ipAddr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             sock.Connect(ipEndPoint);
             byte[] bytesToSend = Encoding.ASCII.GetBytes(buffer);
             sock.Send(bytesToSend);
@@ -85,9 +87,10 @@ namespace BRIVONOR.TCPIP
             {
                 try
                 {
-                    // Receive returns zero when the peer has closed the connection, so the loop
-                    // keeps waiting.
+                    // Receive returns zero when the peer has closed the connection, which ends
+                    // the wait with an empty reply.
                     nBytes = sock.Receive(bytesReceived);
+                    if (nBytes == 0) break;
                 }
                 catch (SocketException SkEx)
                 {
@@ -102,6 +105,7 @@ namespace BRIVONOR.TCPIP
 
                 System.Threading.Thread.Sleep(10);
             }
+            sock.Close();
             s = Encoding.ASCII.GetString(bytesReceived, 0, nBytes);
             return s;
         }
@@ -122,7 +126,7 @@ namespace BRIVONOR.TCPIP
             IPAddress ipAddr = he.AddressList[0];
             IPEndPoint ipEndPoint = new IPEndPoint(ipAddr, porta);
 
-            Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket sock = new Socket(ipAddr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             sock.Connect(ipEndPoint);
 
             byte[] bTmp = BitConverter.GetBytes(buffer.Length);
@@ -140,6 +144,7 @@ namespace BRIVONOR.TCPIP
                 try
                 {
                     nBytes = sock.Receive(bytesReceived);
+                    if (nBytes == 0) break;
                 }
                 catch (SocketException SkEx)
                 {
@@ -154,11 +159,11 @@ namespace BRIVONOR.TCPIP
 
                 System.Threading.Thread.Sleep(10);
             }
-
+            sock.Close();
             s = Encoding.ASCII.GetString(bytesReceived, 0, nBytes);
-            // Drops the reply's two header bytes. A reply shorter than two bytes, including an
-            // empty one after a timeout, makes Remove throw.
-            s = s.Remove(0, 2);
+            // Drops the reply's two header bytes; an empty reply, after a timeout or a close, stays
+            // empty. A reply of one byte makes Remove throw.
+            if (s != "") s = s.Remove(0, 2);
             return s;
         }
     }

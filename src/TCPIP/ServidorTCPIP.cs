@@ -32,7 +32,7 @@ namespace BRIVONOR.TCPIP
 			SOCKET_STOPPED//SocketNumber, Msg=> Status (Parando Servidor, Cliente Fechado, )
 		}
 		
-		private Hashtable sockets=new Hashtable();
+		private Hashtable sockets=Hashtable.Synchronized(new Hashtable());
 		
 		private Socket listener;
 		private int port=0;
@@ -155,8 +155,15 @@ namespace BRIVONOR.TCPIP
 			Socket s = (Socket)sockets[SocketNumber];
 			if (s != null)
 			{
-				s.Shutdown(SocketShutdown.Both);
-				s.Disconnect(true);
+				// A connection the peer has already dropped may fail here; it is closed and
+				// removed all the same.
+				try
+				{
+					s.Shutdown(SocketShutdown.Both);
+					s.Disconnect(true);
+				}
+				catch (SocketException) {}
+				s.Close();
 				s = null;
 				sockets.Remove(SocketNumber);
 			}
@@ -173,11 +180,17 @@ namespace BRIVONOR.TCPIP
 				
 				sockets.Remove(SocketIndex);
 				
-				handler.Shutdown(SocketShutdown.Both);
-				handler.Disconnect(true);
-				handler=null;
+				try
+				{
+					handler.Shutdown(SocketShutdown.Both);
+					handler.Disconnect(true);
+				}
+				catch (SocketException) {}
 				
 				EVENTO(SocketIndex, TIPO_EVENTO.SOCKET_CLOSED, "");
+				// Closed after the event, so its number cannot go to a new connection first.
+				handler.Close();
+				handler=null;
 			}catch{}
 		}
 		
@@ -225,7 +238,7 @@ namespace BRIVONOR.TCPIP
 					EVENTO(SocketIndex, TIPO_EVENTO.SOCKET_RECEIVED, content);
 					handler.BeginReceive(state.buffer,0,StateObject.BufferSize , 0, new AsyncCallback(ReadCallback), state);
 				}
-			}catch{}
+			}catch{SocketClosed(((StateObject) ar.AsyncState).workSocket);}
 		}
 
 		public void Send(int SocketNumber, string Msg)

@@ -26,8 +26,8 @@ namespace BRIVONOR.TCPIP
 		public delegate void EventHandler(int SocketNumber, TIPO_EVENTO EventID, string Msg);
 		public event EventHandler EVENTO;
 
-		private Hashtable sockets = new Hashtable();
-		private Hashtable sslstreams = new Hashtable();
+		private Hashtable sockets = Hashtable.Synchronized(new Hashtable());
+		private Hashtable sslstreams = Hashtable.Synchronized(new Hashtable());
 		private Socket listener;
 		private int port;
 		private bool closed;
@@ -127,7 +127,7 @@ namespace BRIVONOR.TCPIP
 			try
 			{
 				serverCertificate = getServerCert();
-				state.workSSLStream.BeginAuthenticateAsServer( serverCertificate, false,System.Security.Authentication.SslProtocols.Default , false, new AsyncCallback(AuthenticateAsServerCallback), state);
+				state.workSSLStream.BeginAuthenticateAsServer( serverCertificate, false,System.Security.Authentication.SslProtocols.None , false, new AsyncCallback(AuthenticateAsServerCallback), state);
 			} catch (Exception e) {
 				EVENTO(0,TIPO_EVENTO.SOCKET_ERROR,"SSL ERRO:" + e.ToString() );
 			}
@@ -203,7 +203,7 @@ namespace BRIVONOR.TCPIP
 					catch {}
 				}
 			}
-			catch {} // do nothing
+			catch { SocketClosed(((StateObjectSSL) ar.AsyncState).workSocket); }
 		}
 
 		public void Close_All() // close all sockets
@@ -228,8 +228,15 @@ namespace BRIVONOR.TCPIP
 			Socket cl = (Socket) sockets[SocketNumber];
 			if (cl != null)
 			{
-				cl.Shutdown(SocketShutdown.Both);
-				cl.Disconnect(true);
+				// A connection the peer has already dropped may fail here; it is closed and
+				// removed all the same.
+				try
+				{
+					cl.Shutdown(SocketShutdown.Both);
+					cl.Disconnect(true);
+				}
+				catch (SocketException) {}
+				cl.Close();
 				cl=null;
 				sockets.Remove(SocketNumber);
 				sslstreams.Remove(SocketNumber);
@@ -247,10 +254,16 @@ namespace BRIVONOR.TCPIP
 				}
 				sockets.Remove(thishandle);
 				sslstreams.Remove(thishandle);
-				handler.Shutdown(SocketShutdown.Both);
-				handler.Disconnect(true);
-				handler=null;
+				try
+				{
+					handler.Shutdown(SocketShutdown.Both);
+					handler.Disconnect(true);
+				}
+				catch (SocketException) {}
 				EVENTO(thishandle,TIPO_EVENTO.SOCKET_CLOSED,"");
+				// Closed after the event, so its number cannot go to a new connection first.
+				handler.Close();
+				handler=null;
 			}
 			catch {}
 		}
@@ -272,16 +285,19 @@ namespace BRIVONOR.TCPIP
 			// Convert the string data to byte data using ASCII encoding.
 			byte[] byteData = Encoding.ASCII.GetBytes(data);
 			
-            if (m_PendingSend)
+            lock (m_SendQueue)
             {
-                m_SendQueue.Enqueue(byteData);
-                m_SendQueue.Enqueue(handlerSSL);
-                return;
-            }
-            else
-            {
-                m_PendingSend = true;
-                handlerSSL.BeginWrite(byteData, 0, byteData.Length, new AsyncCallback(SendCallback), handlerSSL);
+                if (m_PendingSend)
+                {
+                    m_SendQueue.Enqueue(byteData);
+                    m_SendQueue.Enqueue(handlerSSL);
+                    return;
+                }
+                else
+                {
+                    m_PendingSend = true;
+                    handlerSSL.BeginWrite(byteData, 0, byteData.Length, new AsyncCallback(SendCallback), handlerSSL);
+                }
             }
 		}
 
@@ -311,16 +327,19 @@ namespace BRIVONOR.TCPIP
 			// more things to send
 			try
 			{
-				if (m_SendQueue.Count > 0)
+				lock (m_SendQueue)
 				{
-                    byte[] nextByteData = (byte[])m_SendQueue.Dequeue();
-                    handlerSSL = (SslStream)m_SendQueue.Dequeue();
-                    handlerSSL.BeginWrite(nextByteData, 0, nextByteData.Length, new AsyncCallback(SendCallback), handlerSSL);	
+					if (m_SendQueue.Count > 0)
+					{
+						byte[] nextByteData = (byte[])m_SendQueue.Dequeue();
+						handlerSSL = (SslStream)m_SendQueue.Dequeue();
+						handlerSSL.BeginWrite(nextByteData, 0, nextByteData.Length, new AsyncCallback(SendCallback), handlerSSL);	
+					}
+					else
+					{
+						m_PendingSend = false;
+					}
 				}
-				else
-                {
-                    m_PendingSend = false;
-                }
 			}
 			catch (Exception ex)
 			{

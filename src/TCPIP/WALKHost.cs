@@ -27,7 +27,7 @@ namespace BRIVONOR.TCPIP
 		private int totalBytesRecebidos =0;
 		private int qtde_transacoesOK=0;
 		private int qtde_transacoesERRO=0;
-		private Hashtable clientes=new Hashtable();
+		private Hashtable clientes=Hashtable.Synchronized(new Hashtable());
 		private string _tipoBL="";
 
 		//delegate - Evento p/ GUI

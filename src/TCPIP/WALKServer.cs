@@ -32,7 +32,7 @@ namespace BRIVONOR.TCPIP
 
         ServidorTCPIPSSL myserverSSL;
 
-        Hashtable clientes = new Hashtable();
+        Hashtable clientes = Hashtable.Synchronized(new Hashtable());
 
         string _caminhoAplicativos = "";
 

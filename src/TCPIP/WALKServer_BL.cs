@@ -199,7 +199,8 @@ namespace BRIVONOR.TCPIP
 					// Ler erros do terminal
 					int beginErro = buff.IndexOf("<erro>") + 6;
 					int endErro = buff.IndexOf("</erro>");
-					mycliente._erros = buff.Substring(beginErro, endErro - beginErro);
+					if (endErro >= beginErro)
+						mycliente._erros = buff.Substring(beginErro, endErro - beginErro);
 
 					//Compila POSXML para calcular CRC novamente
 					crcBuffCalc = CompilaRetornoAplicativo(mycliente._assinatura, mycliente._numpos, TIPORETORNO.PRINCIPAL, "", false);
@@ -251,7 +252,7 @@ namespace BRIVONOR.TCPIP
 
 			//Procura "secao" do PosXML principal que deve ser aberta.
 			//primeira coisa que pega o nome da pagina principal
-			if (retReceptor != "")
+			if (retReceptor.IndexOf(">") > 0)
 			{
 				nomePagina = retReceptor.Substring(1,retReceptor.IndexOf(">")-1);
 			}
@@ -504,7 +505,7 @@ namespace BRIVONOR.TCPIP
 					TotalBytesProcessados = mycliente._bytesEnviados + mycliente._bytesRecebidos;
 					// Exibe os bytes transferidos
 					if (TotalBytesProcessados > 1024)
-						mystrResp = String.Format("Transferido {0},{1} KB.",(TotalBytesProcessados/1024), (TotalBytesProcessados%1024));
+						mystrResp = String.Format("Transferido {0:0.00} KB.", TotalBytesProcessados/1024.0);
 					else
 						mystrResp = String.Format("Transferido {0} Bytes.",TotalBytesProcessados);
 

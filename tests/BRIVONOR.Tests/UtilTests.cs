@@ -35,6 +35,15 @@ namespace BRIVONOR.Tests
                 Assert.Equal(0, ret);
                 Assert.Equal(new byte[] { 10, 0 }, servidor.Result[..2]);
                 Assert.Equal("ABCDEFGHIJ", Encoding.ASCII.GetString(servidor.Result, 2, 10));
+
+                // sem resposta até o timeout: vazio e -1; par que fecha sem responder: vazio
+                Apoio.Autorizador(l, req => null);
+                Assert.Equal("", new ClientTCPIP().OpenSocketAndWaitBufferWithHeader("127.0.0.1", porta, "A", 300, ref ret));
+                Assert.Equal(-1, ret);
+                Apoio.Autorizador(l, req => "");
+                Task<string> fechado = Task.Run(() => new ClientTCPIP().OpenSocketAndWaitBuffer("127.0.0.1", porta, "A", 0, ref ret));
+                Assert.True(fechado.Wait(5000));
+                Assert.Equal("", fechado.Result);
             }
             finally
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -37,7 +38,8 @@ namespace BRIVONOR.Tests
             File.WriteAllText(pasta + "ERRADO0001.xml", "<aplicativoposxml xmlns=\"http://tempuri.org/posxml.xsd\"><pagina nome=\"principal\"><display linha=\"0\" /></pagina></aplicativoposxml>");
 
             int portaAutorizador = Apoio.PortaLivre();
-            autorizador = new WALKSimulator(Apoio.Regras("<regra id=\"1\" tipo=\"walksimulador\" delimitador=\",\" indexdelimitado=\"1\" comparacaoparcial=\"true\" bufvalue=\"" + Assinatura + "\"><![CDATA[" + Resposta + "]]></regra>"),
+            autorizador = new WALKSimulator(Apoio.Regras("<regra id=\"1\" tipo=\"walksimulador\" delimitador=\",\" indexdelimitado=\"1\" comparacaoparcial=\"true\" bufvalue=\"" + Assinatura + "\"><![CDATA[" + Resposta + "]]></regra>" +
+                "<regra id=\"2\" tipo=\"walksimulador\" delimitador=\",\" indexdelimitado=\"1\" comparacaoparcial=\"true\" bufvalue=\"SEMPAGINA1\">sem pagina</regra>"),
                 portaAutorizador, false, "");
             autorizador.EVENTOGUI += delegate { };
             autorizador.Start();
@@ -107,9 +109,9 @@ namespace BRIVONOR.Tests
         /// Envia a requisição '>' e recebe a confirmação e todos os pacotes, confirmando cada um
         /// com '['; devolve os dados dos pacotes juntos.
         /// </summary>
-        private string Sessao(string assinatura, string crcAplicativo, bool crcCorreto = true)
+        private string Sessao(string assinatura, string crcAplicativo, bool crcCorreto = true, string erros = "<erro></erro>")
         {
-            string buff = "POS00001," + assinatura + crcAplicativo + "0100<erro></erro>,VENDA,1000";
+            string buff = "POS00001," + assinatura + crcAplicativo + "0100" + erros + ",VENDA,1000";
             using (TcpClient c = Conecta())
             {
                 NetworkStream s = c.GetStream();
@@ -140,6 +142,14 @@ namespace BRIVONOR.Tests
             }
         }
 
+        private static int Sockets()
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(f =>
+            {
+                try { return new FileInfo(f).LinkTarget?.StartsWith("socket:") == true; } catch (IOException) { return false; }
+            });
+        }
+
         private string Compila(string pagina)
         {
             PosXML c = new PosXML();
@@ -149,6 +159,7 @@ namespace BRIVONOR.Tests
         [Fact]
         public void CrcDiferenteRecebeOAplicativoEmPacotes()
         {
+            int antes = Sockets();
             string app = Sessao(Assinatura, "0000");
             Assert.Equal("P" + Assinatura + Compila("principal") + "\x04", app);
             Assert.True(app.Length > 128);
@@ -157,6 +168,15 @@ namespace BRIVONOR.Tests
             servidor.Stats(ref transacoes, ref ok, ref erros, ref sockets, ref enviados, ref recebidos);
             Assert.Equal(1, ok);
             Assert.True(enviados > app.Length);
+
+            // requisição sem a seção de erros do terminal
+            fim.Reset();
+            Assert.Equal(app, Sessao(Assinatura, "0000", true, ""));
+
+            // o servidor fecha os sockets dos terminais que se desconectaram
+            for (int i = 0; i < 100 && Sockets() > antes; i++)
+                Thread.Sleep(20);
+            Assert.True(Sockets() <= antes);
         }
 
         [Fact]
@@ -166,6 +186,11 @@ namespace BRIVONOR.Tests
             PosXML c = new PosXML();
             Assert.Equal("I" + c.Compile(c.JuntaPosXmlPrintComComaDelimited(c.OpenAplicativo(pasta + Assinatura + ".xml", "confirma"), Resposta)) + "\x04", pagina);
             Assert.Contains("Valor 10,00", pagina);
+
+            // resposta do autorizador sem tag de página
+            File.Copy(pasta + Assinatura + ".xml", pasta + "SEMPAGINA1.xml");
+            fim.Reset();
+            Assert.Contains("PosXML:PAGE N. FOUND", Sessao("SEMPAGINA1", Hex(Compila("principal") + "\x04")));
         }
 
         [Fact]
