@@ -119,7 +119,8 @@ namespace BRIVONOR.TCPIP
 			Socket listener = (Socket) ar.AsyncState;
 			Socket handler = listener.EndAccept(ar);
 			// The OS handle value is the socket number used as key in sockets and in every event;
-			// a reused handle reaches sockets.Add as a duplicate key and throws there.
+			// a closed socket's handle can come back here, so entries leave sockets before their
+			// sockets are closed.
 			int s = handler.Handle.ToInt32();
 			sockets.Add(s,handler);
 			EVENTO(s,TIPO_EVENTO.SOCKET_OPENED, handler.RemoteEndPoint.Serialize().ToString());
@@ -163,9 +164,9 @@ namespace BRIVONOR.TCPIP
 					s.Disconnect(true);
 				}
 				catch (SocketException) {}
+				sockets.Remove(SocketNumber);
 				s.Close();
 				s = null;
-				sockets.Remove(SocketNumber);
 			}
 		}
 		

@@ -236,10 +236,10 @@ namespace BRIVONOR.TCPIP
 					cl.Disconnect(true);
 				}
 				catch (SocketException) {}
-				cl.Close();
-				cl=null;
 				sockets.Remove(SocketNumber);
 				sslstreams.Remove(SocketNumber);
+				cl.Close();
+				cl=null;
 			}
 		}
 		private void SocketClosed(Socket handler) // remove socket from list, shut down and close socket
