@@ -41,8 +41,8 @@ namespace BRIVONOR.POSXML
         /// Slot 0 of both tables is never assigned, so usable indices run from 1 to 127 for
         /// functions and from 1 to 511 for variables.
         /// </summary>
-        private string[] TAB_FUNCTIONS = new string[0x80];
-        private string[] TAB_VARIAVEIS = new string[0x200];
+        private string[] TAB_FUNCTIONS = new string[NUMEROFUNCOES];
+        private string[] TAB_VARIAVEIS = new string[NUMEROVARIAVEIS];
         private string WHITE_SPACE = "";
 
         public PosXML()
@@ -118,7 +118,7 @@ namespace BRIVONOR.POSXML
             // A null resolver stops the loader from fetching external DTDs or entities.
             document.XmlResolver = null;
             document.Load(caminhoApp);
-            int num2 = 0;
+            int numPaginas = 0;
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(document.NameTable);
             nsmgr.AddNamespace("posxml", "http://tempuri.org/posxml.xsd");
             string xpath = "";
@@ -130,23 +130,23 @@ namespace BRIVONOR.POSXML
             {
                 xpath = "posxml:page";
             }
-            foreach (XmlElement element2 in document.DocumentElement.SelectNodes(xpath, nsmgr))
+            foreach (XmlElement pagina in document.DocumentElement.SelectNodes(xpath, nsmgr))
             {
                 if (this.language == "pt-br")
                 {
-                    tags = tags + element2.Attributes["nome"].Value + ",";
+                    tags = tags + pagina.Attributes["nome"].Value + ",";
                 }
                 else if (this.language == "en")
                 {
-                    tags = tags + element2.Attributes["name"].Value + ",";
+                    tags = tags + pagina.Attributes["name"].Value + ",";
                 }
 
-                num2++;
+                numPaginas++;
             }
             // Drops the trailing comma added after the last page name.
-            if (num2 > 0)
+            if (numPaginas > 0)
                 tags = tags.Remove(tags.Length - 1);
-            return num2;
+            return numPaginas;
         }
 
         public string Compile(string _xmlsource)
@@ -160,35 +160,35 @@ namespace BRIVONOR.POSXML
         /// </summary>
         public string Compile(string _xmlsource, string schemaPath)
         {
-            XmlTextReader reader = null;
-            StringReader input = null;
+            XmlTextReader schemaReader = null;
+            StringReader schemaInput = null;
             if (schemaPath == "")
             {
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(Assembly.GetExecutingAssembly().GetName().Name + ".POSXML.posxml.xsd"))
                 {
-                    input = new StringReader(this.OpenFileString("", stream));
+                    schemaInput = new StringReader(this.OpenFileString("", stream));
                 }
             }
             else
             {
-                input = new StringReader(this.OpenFileString(schemaPath));
+                schemaInput = new StringReader(this.OpenFileString(schemaPath));
             }
-            reader = new XmlTextReader(input);
-            string str2 = "";
+            schemaReader = new XmlTextReader(schemaInput);
+            string inicioRaiz = "";
             if (this.language == "pt-br")
             {
-                str2 = "<aplicativoposxml xmlns=\"http://tempuri.org/posxml.xsd\">";
+                inicioRaiz = "<aplicativoposxml xmlns=\"http://tempuri.org/posxml.xsd\">";
             }
             else if (this.language == "en")
             {
-                str2 = "<posxmlapplication xmlns=\"http://tempuri.org/posxml.xsd\">";
+                inicioRaiz = "<posxmlapplication xmlns=\"http://tempuri.org/posxml.xsd\">";
             }
             // A page fragment without the root element is wrapped in one, so it can validate
             // against the schema. The check looks for the exact root start tag text, namespace
             // included.
-            if (_xmlsource.IndexOf(str2) == -1)
+            if (_xmlsource.IndexOf(inicioRaiz) == -1)
             {
-                _xmlsource = _xmlsource.Insert(0, str2);
+                _xmlsource = _xmlsource.Insert(0, inicioRaiz);
                 if (this.language == "pt-br")
                 {
                     _xmlsource = _xmlsource.Insert(_xmlsource.Length, "</aplicativoposxml>");
@@ -201,50 +201,50 @@ namespace BRIVONOR.POSXML
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.CloseInput = true;
             settings.IgnoreComments = true;
-            settings.Schemas.Add(null, reader);
+            settings.Schemas.Add(null, schemaReader);
             settings.ValidationType = ValidationType.Schema;
-            // ValidationType.Schema populates reader.SchemaInfo, which PreencheTabelaParametros
+            // ValidationType.Schema populates validatingReader.SchemaInfo, which PreencheTabelaParametros
             // needs to read each element's annotations.
             settings.ValidationFlags = XmlSchemaValidationFlags.ProcessSchemaLocation;
-            StringReader reader3 = new StringReader(_xmlsource);
-            XmlTextReader reader4 = new XmlTextReader(reader3);
-            reader4.XmlResolver = null;
-            XmlReader reader5 = XmlReader.Create(reader4, settings);
+            StringReader sourceInput = new StringReader(_xmlsource);
+            XmlTextReader sourceTextReader = new XmlTextReader(sourceInput);
+            sourceTextReader.XmlResolver = null;
+            XmlReader validatingReader = XmlReader.Create(sourceTextReader, settings);
             // The output buffer is cleared per call, but the symbol tables are not.
             this.COMP_SOURCE.Remove(0, this.COMP_SOURCE.Length);
             try
             {
-                while (reader5.Read())
+                while (validatingReader.Read())
                 {
                     // Position is captured before processing, so later XmlExceptions point at the
                     // current node.
-                    this.lineNumber = reader4.LineNumber;
-                    this.linePosition = reader4.LinePosition;
-                    switch (reader5.NodeType)
+                    this.lineNumber = sourceTextReader.LineNumber;
+                    this.linePosition = sourceTextReader.LinePosition;
+                    switch (validatingReader.NodeType)
                     {
                         case XmlNodeType.Element:
                             {
-                                string key = reader5.Name;
+                                string key = validatingReader.Name;
                                 // Root and page wrapper elements produce no code. Every other
                                 // element and end tag maps to one instruction.
                                 if ((((key != "aplicativoposxml") && (key != "pagina")) && (key != "posxmlapplication")) && (key != "page"))
                                 {
-                                    string[] attrib = new string[4];
-                                    string[] configuracaoInstrucao = new string[reader5.AttributeCount];
-                                    this.PreencheTabelaParametros(key, ref configuracaoInstrucao, ref attrib, reader5, false);
-                                    this.StartElement(key, configuracaoInstrucao, attrib);
+                                    string[] configuracaoInstrucao = new string[4];
+                                    string[] tabelaParametros = new string[validatingReader.AttributeCount];
+                                    this.PreencheTabelaParametros(key, ref tabelaParametros, ref configuracaoInstrucao, validatingReader, false);
+                                    this.StartElement(key, tabelaParametros, configuracaoInstrucao);
                                 }
                                 break;
                             }
                         case XmlNodeType.EndElement:
                             {
-                                string str4 = "/" + reader5.Name;
-                                if ((((str4 != "/aplicativoposxml") && (str4 != "/pagina")) && (str4 != "/posxmlapplication")) && (str4 != "/page"))
+                                string key = "/" + validatingReader.Name;
+                                if ((((key != "/aplicativoposxml") && (key != "/pagina")) && (key != "/posxmlapplication")) && (key != "/page"))
                                 {
-                                    string[] strArray2 = new string[4];
-                                    string[] strArray3 = new string[reader5.AttributeCount];
-                                    this.PreencheTabelaParametros(str4, ref strArray3, ref strArray2, reader5, true);
-                                    this.StartElement(str4, strArray3, strArray2);
+                                    string[] configuracaoInstrucao = new string[4];
+                                    string[] tabelaParametros = new string[validatingReader.AttributeCount];
+                                    this.PreencheTabelaParametros(key, ref tabelaParametros, ref configuracaoInstrucao, validatingReader, true);
+                                    this.StartElement(key, tabelaParametros, configuracaoInstrucao);
                                 }
                                 break;
                             }
@@ -267,48 +267,48 @@ namespace BRIVONOR.POSXML
         /// </summary>
         private string ConvertLiteralByteToByte(string source)
         {
-            int num2 = 0;
-            string str2 = "Erro no byte especificado na string";
-            int startIndex = 0;
-            char[] chArray;
+            int posicao = 0;
+            string mensagemErro = "Erro no byte especificado na string";
+            int numEscapes = 0;
+            char[] saida;
             try
             {
-                while (num2 != -1)
+                while (posicao != -1)
                 {
-                    num2 = source.IndexOf(@"\x", num2);
-                    if (num2 != -1)
+                    posicao = source.IndexOf(@"\x", posicao);
+                    if (posicao != -1)
                     {
-                        num2++;
-                        startIndex++;
+                        posicao++;
+                        numEscapes++;
                     }
                 }
                 // Each escape shrinks 4 chars to 1, a net loss of 3, which gives the output
                 // length.
-                int num3 = source.Length - (startIndex * 3);
-                chArray = new char[num3];
-                char[] chArray2 = new char[] { '\0', '\0' };
+                int tamanhoSaida = source.Length - (numEscapes * 3);
+                saida = new char[tamanhoSaida];
+                char[] hex = new char[] { '\0', '\0' };
                 int index = 0;
-                int num7 = 0;
-                while (index < num3)
+                int posEscape = 0;
+                while (index < tamanhoSaida)
                 {
                     // Chars are consumed from the front of the working copy: an escape there
                     // becomes its byte, any other char is copied as it is.
-                    num7 = source.IndexOf(@"\x");
-                    if (num7 == 0)
+                    posEscape = source.IndexOf(@"\x");
+                    if (posEscape == 0)
                     {
-                        if ((source[num7] == '\\') && (source[num7 + 1] == 'x'))
+                        if ((source[posEscape] == '\\') && (source[posEscape + 1] == 'x'))
                         {
-                            chArray2[0] = source[num7 + 2];
-                            chArray2[1] = source[num7 + 3];
-                            string s = Convert.ToString(chArray2[0]) + Convert.ToString(chArray2[1]);
-                            byte num6 = byte.Parse(s, NumberStyles.HexNumber);
-                            source = source.Remove(num7, 4);
-                            chArray[index] = (char) num6;
+                            hex[0] = source[posEscape + 2];
+                            hex[1] = source[posEscape + 3];
+                            string s = Convert.ToString(hex[0]) + Convert.ToString(hex[1]);
+                            byte valor = byte.Parse(s, NumberStyles.HexNumber);
+                            source = source.Remove(posEscape, 4);
+                            saida[index] = (char) valor;
                         }
                     }
                     else
                     {
-                        chArray[index] = source[0];
+                        saida[index] = source[0];
                         source = source.Remove(0, 1);
                     }
                     index++;
@@ -316,9 +316,9 @@ namespace BRIVONOR.POSXML
             }
             catch
             {
-                throw new XmlException(str2, null, this.lineNumber, this.linePosition);
+                throw new XmlException(mensagemErro, null, this.lineNumber, this.linePosition);
             }
-            return new string(chArray);
+            return new string(saida);
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace BRIVONOR.POSXML
         /// </summary>
         private int FindSetFunction(string _function)
         {
-            for (int i = 1; i < 0x80; i++)
+            for (int i = 1; i < NUMEROFUNCOES; i++)
             {
                 if (this.TAB_FUNCTIONS[i] == _function)
                 {
@@ -355,59 +355,59 @@ namespace BRIVONOR.POSXML
         /// </summary>
         private string FindSetVariable(string _variable, bool alocarSeNaoExistir, int type)
         {
-            int num3;
-            bool flag = false;
-            bool flag2 = false;
-            bool flag3 = false;
-            string _variable2 = "";
+            int numeroVariavel;
+            bool referencia = false;
+            bool temIndice = false;
+            bool indiceEmVariavel = false;
+            string indiceVetor = "";
             if (_variable[0] == '!')
             {
-                flag = true;
+                referencia = true;
                 _variable = _variable.Replace("!", "");
             }
             if (_variable.IndexOf('[') != -1)
             {
-                flag2 = true;
-                _variable2 = _variable.Substring(_variable.IndexOf('[') + 1);
-                _variable2 = _variable2.Remove(_variable2.Length - 1);
+                temIndice = true;
+                indiceVetor = _variable.Substring(_variable.IndexOf('[') + 1);
+                indiceVetor = indiceVetor.Remove(indiceVetor.Length - 1);
                 _variable = _variable.Remove(_variable.IndexOf('['));
                 // Removes the "$(" prefix and the ")" suffix from the index before looking it up.
                 // The index variable must already exist.
-                if (_variable2[0] == '$')
+                if (indiceVetor[0] == '$')
                 {
-                    flag3 = true;
-                    _variable2 = _variable2.Remove(0, 2);
-                    _variable2 = _variable2.Remove(_variable2.Length - 1);
-                    _variable2 = this.FindSetVariable(_variable2, false, type);
+                    indiceEmVariavel = true;
+                    indiceVetor = indiceVetor.Remove(0, 2);
+                    indiceVetor = indiceVetor.Remove(indiceVetor.Length - 1);
+                    indiceVetor = this.FindSetVariable(indiceVetor, false, type);
                 }
             }
-            for (num3 = 1; num3 < 0x200; num3++)
+            for (numeroVariavel = 1; numeroVariavel < NUMEROVARIAVEIS; numeroVariavel++)
             {
-                if (this.TAB_VARIAVEIS[num3] == _variable)
+                if (this.TAB_VARIAVEIS[numeroVariavel] == _variable)
                 {
-                    if (!flag2)
+                    if (!temIndice)
                     {
-                        return num3.ToString();
+                        return numeroVariavel.ToString();
                     }
-                    if (flag3)
+                    if (indiceEmVariavel)
                     {
-                        if (!flag)
+                        if (!referencia)
                         {
-                            return num3.ToString() + ".$ " + _variable2;
+                            return numeroVariavel.ToString() + ".$ " + indiceVetor;
                         }
-                        return num3.ToString() + ".$&" + _variable2;
+                        return numeroVariavel.ToString() + ".$&" + indiceVetor;
                     }
-                    if (!flag)
+                    if (!referencia)
                     {
-                        return num3.ToString() + ". " + _variable2;
+                        return numeroVariavel.ToString() + ". " + indiceVetor;
                     }
-                    return num3.ToString() + ".&" + _variable2;
+                    return numeroVariavel.ToString() + ".&" + indiceVetor;
                 }
                 // A new name is allocated only when declaring. Otherwise the scan reaches the end
                 // and throws "not declared".
-                if (alocarSeNaoExistir && (this.TAB_VARIAVEIS[num3] == null))
+                if (alocarSeNaoExistir && (this.TAB_VARIAVEIS[numeroVariavel] == null))
                 {
-                    this.TAB_VARIAVEIS[num3] = _variable;
+                    this.TAB_VARIAVEIS[numeroVariavel] = _variable;
                     if (type == 0)
                     {
                         this.numVariablesInteger++;
@@ -416,7 +416,7 @@ namespace BRIVONOR.POSXML
                     {
                         // The check runs before the increment, so the 257th string variable
                         // throws.
-                        if (this.numVariablesString >= 0x100)
+                        if (this.numVariablesString >= MAXNUMEROVARIAVEISSTRING)
                         {
                             string message = "Max number of variables string exceeded in the variable '{0}'! (Int:{1} String:{2} Total:{3} of {4})";
                             object[] args = new object[] { _variable, this.numVariablesInteger, this.numVariablesString, this.numVariablesInteger + this.numVariablesString, 0x1ff };
@@ -424,26 +424,26 @@ namespace BRIVONOR.POSXML
                         }
                         this.numVariablesString++;
                     }
-                    return num3.ToString();
+                    return numeroVariavel.ToString();
                 }
             }
-            string str3 = "";
+            string mensagem = "";
             // A non-null last slot means the table is full rather than the name being undeclared.
             if (this.TAB_VARIAVEIS[0x1ff] != null)
             {
-                string str4 = "Max number of variables exceeded in the variable '{0}'! (Int:{1} String:{2} Total:{3} of {4})";
-                object[] objArray2 = new object[] { _variable, this.numVariablesInteger, this.numVariablesString, this.numVariablesInteger + this.numVariablesString, 0x1ff };
-                str3 = string.Format(str4, objArray2);
+                string formato = "Max number of variables exceeded in the variable '{0}'! (Int:{1} String:{2} Total:{3} of {4})";
+                object[] argumentos = new object[] { _variable, this.numVariablesInteger, this.numVariablesString, this.numVariablesInteger + this.numVariablesString, 0x1ff };
+                mensagem = string.Format(formato, argumentos);
             }
             else if (this.language == "pt-br")
             {
-                str3 = string.Format("Váriavel {0} não declarada!", _variable);
+                mensagem = string.Format("Váriavel {0} não declarada!", _variable);
             }
             else if (this.language == "en")
             {
-                str3 = string.Format("Variable {0} not declared!", _variable);
+                mensagem = string.Format("Variable {0} not declared!", _variable);
             }
-            throw new XmlException(str3, null, this.lineNumber, this.linePosition);
+            throw new XmlException(mensagem, null, this.lineNumber, this.linePosition);
         }
 
         public string InstrucoesPosXMLAutoComplete()
@@ -458,32 +458,32 @@ namespace BRIVONOR.POSXML
         /// </summary>
         public string OpenAplicativo(string filename, string tag)
         {
-            string str2 = this.OpenFileString(filename);
-            string str3 = "";
-            string str4 = "";
-            string str5 = "";
+            string aplicativo = this.OpenFileString(filename);
+            string pagina = "";
+            string inicioPagina = "";
+            string fimPagina = "";
             if (this.language == "pt-br")
             {
-                str4 = "<pagina nome=\"" + tag + "\">";
-                str5 = "</pagina>";
+                inicioPagina = "<pagina nome=\"" + tag + "\">";
+                fimPagina = "</pagina>";
             }
             else if (this.language == "en")
             {
-                str4 = "<page name=\"" + tag + "\">";
-                str5 = "</page>";
+                inicioPagina = "<page name=\"" + tag + "\">";
+                fimPagina = "</page>";
             }
             try
             {
-                int index = str2.IndexOf(str4, 0);
-                str3 = str2.Remove(0, index);
-                int startIndex = str3.IndexOf(str5, 0) + str5.Length;
-                str3 = str3.Remove(startIndex, str3.Length - startIndex);
+                int index = aplicativo.IndexOf(inicioPagina, 0);
+                pagina = aplicativo.Remove(0, index);
+                int startIndex = pagina.IndexOf(fimPagina, 0) + fimPagina.Length;
+                pagina = pagina.Remove(startIndex, pagina.Length - startIndex);
             }
             catch
             {
                 return "";
             }
-            return str3;
+            return pagina;
         }
 
         public string[] OpenFileArray(string filename)
@@ -497,7 +497,7 @@ namespace BRIVONOR.POSXML
         /// </summary>
         public string[] OpenFileArray(string filename, Stream _rstr)
         {
-            string[] strArray = new string[0xffff];
+            string[] linhas = new string[0xffff];
             FileInfo info = null;
             StreamReader reader = null;
             if (_rstr == null)
@@ -513,24 +513,24 @@ namespace BRIVONOR.POSXML
             if (reader != null)
             {
                 index = 0;
-                strArray[index++] = reader.ReadLine();
-                while (strArray[index - 1] != null)
+                linhas[index++] = reader.ReadLine();
+                while (linhas[index - 1] != null)
                 {
-                    strArray[index++] = reader.ReadLine();
+                    linhas[index++] = reader.ReadLine();
                     if (index >= 0xffff)
                     {
                         break;
                     }
                 }
                 reader.Close();
-                string[] strArray2 = new string[index];
+                string[] resultado = new string[index];
                 for (int i = 0; i < index; i++)
                 {
-                    strArray2[i] = strArray[i];
+                    resultado[i] = linhas[i];
                 }
-                return strArray2;
+                return resultado;
             }
-            return strArray;
+            return linhas;
         }
 
         public string OpenFileString(string filename)
@@ -546,7 +546,7 @@ namespace BRIVONOR.POSXML
         {
             FileInfo info = null;
             StreamReader reader = null;
-            string[] strArray = new string[0xffff];
+            string[] linhas = new string[0xffff];
             StringBuilder builder = new StringBuilder();
             if (s == null)
             {
@@ -561,10 +561,10 @@ namespace BRIVONOR.POSXML
             if (reader != null)
             {
                 index = 0;
-                strArray[index++] = reader.ReadLine();
-                while (strArray[index - 1] != null)
+                linhas[index++] = reader.ReadLine();
+                while (linhas[index - 1] != null)
                 {
-                    strArray[index++] = reader.ReadLine();
+                    linhas[index++] = reader.ReadLine();
                     if (index >= 0xffff)
                     {
                         break;
@@ -573,7 +573,7 @@ namespace BRIVONOR.POSXML
                 reader.Close();
                 for (int i = 0; i < index; i++)
                 {
-                    builder.AppendFormat("{0}{1}", strArray[i], Environment.NewLine);
+                    builder.AppendFormat("{0}{1}", linhas[i], Environment.NewLine);
                 }
                 return builder.ToString();
             }
@@ -589,7 +589,7 @@ namespace BRIVONOR.POSXML
         private void PreencheTabelaParametros(string instructionName, ref string[] tabelaParametros, ref string[] configuracaoInstrucao, XmlReader reader, bool isEndElement)
         {
             string markup = "";
-            string key = "";
+            string configuracao = "";
             int index = 0;
             if (!isEndElement)
             {
@@ -602,26 +602,26 @@ namespace BRIVONOR.POSXML
                 }
                 // Unlike appinfo[0], this one is required. A schema element without it throws
                 // here.
-                key = ((XmlSchemaAppInfo) reader.SchemaInfo.SchemaElement.Annotation.Items[1]).Markup[0].OuterXml;
+                configuracao = ((XmlSchemaAppInfo) reader.SchemaInfo.SchemaElement.Annotation.Items[1]).Markup[0].OuterXml;
                 // OuterXml keeps markup escaped, so "<" and ">" instruction codes must be
                 // unescaped before use.
-                key = key.Replace("&gt;", ">");
-                key = key.Replace("&lt;", "<");
-                configuracaoInstrucao = key.Split(new char[] { ';' });
+                configuracao = configuracao.Replace("&gt;", ">");
+                configuracao = configuracao.Replace("&lt;", "<");
+                configuracaoInstrucao = configuracao.Split(new char[] { ';' });
             }
             else
             {
-                key = ((XmlSchemaAppInfo) reader.SchemaInfo.SchemaElement.Annotation.Items[2]).Markup[0].OuterXml;
-                key = key.Replace("&gt;", ">");
-                key = key.Replace("&lt;", "<");
-                configuracaoInstrucao = key.Split(new char[] { ';' });
+                configuracao = ((XmlSchemaAppInfo) reader.SchemaInfo.SchemaElement.Annotation.Items[2]).Markup[0].OuterXml;
+                configuracao = configuracao.Replace("&gt;", ">");
+                configuracao = configuracao.Replace("&lt;", "<");
+                configuracaoInstrucao = configuracao.Split(new char[] { ';' });
             }
             if (markup != "")
             {
-                string[] strArray2 = markup.Split(new char[] { ',' });
-                foreach (string str3 in strArray2)
+                string[] atributos = markup.Split(new char[] { ',' });
+                foreach (string atributo in atributos)
                 {
-                    reader.MoveToAttribute(str3);
+                    reader.MoveToAttribute(atributo);
                     tabelaParametros[index] = this.ConvertLiteralByteToByte(reader.Value);
                     index++;
                 }
@@ -895,15 +895,14 @@ namespace BRIVONOR.POSXML
         /// </summary>
         private void SetByteCodeInstrucao(ref bool flagFunction, ref bool declaracaoVariavel, string[] configuracaoInstrucao)
         {
-            bool flag2;
-            flag2 = (Convert.ToBoolean(configuracaoInstrucao[1]));
+            bool semEspacoFinal = Convert.ToBoolean(configuracaoInstrucao[1]);
             flagFunction = Convert.ToBoolean(configuracaoInstrucao[2]);
             declaracaoVariavel = Convert.ToBoolean(configuracaoInstrucao[3]);
             if (((configuracaoInstrucao[0].Length != 1) && (configuracaoInstrucao[0][0] == '\\')) && (configuracaoInstrucao[0][1] == 'x'))
             {
                 configuracaoInstrucao[0] = this.ConvertLiteralByteToByte(configuracaoInstrucao[0]);
             }
-            if (flag2)
+            if (semEspacoFinal)
             {
                 this.COMP_SOURCE.AppendFormat("{0}{1}", this.ASPAS, configuracaoInstrucao[0]);
             }
@@ -920,9 +919,8 @@ namespace BRIVONOR.POSXML
         private void StartElement(string _elemento, string[] _val_attrib, string[] configuracaoInstrucao)
         {
             bool flagFunction = false;
-            bool flag2 = true;
             bool declaracaoVariavel = false;
-            int num = 0;
+            int numParametro = 0;
             int type = -1;
             this.SetByteCodeInstrucao(ref flagFunction, ref declaracaoVariavel, configuracaoInstrucao);
             if (configuracaoInstrucao[0] == "m")
@@ -935,76 +933,73 @@ namespace BRIVONOR.POSXML
             }
             if (_val_attrib.Length > 0)
             {
-                bool flag4 = false;
-                foreach (string str in _val_attrib)
+                bool declarando = false;
+                foreach (string valor in _val_attrib)
                 {
-                    bool flag5 = false;
-                    string _variable = str;
+                    bool isVariavel = false;
+                    string _variable = valor;
                     // A value written as "$(name)" is a variable reference and needs at least one
                     // character inside.
-                    if (((str.Length >= 4) && (str[0] == '$')) && ((str[1] == '(') && (str[str.Length - 1] == ')')))
+                    if (((valor.Length >= 4) && (valor[0] == '$')) && ((valor[1] == '(') && (valor[valor.Length - 1] == ')')))
                     {
-                        _variable = str.Remove(0, 2);
+                        _variable = valor.Remove(0, 2);
                         _variable = _variable.Remove(_variable.Length - 1);
-                        flag5 = true;
+                        isVariavel = true;
                     }
                     // In a declaring instruction, every parameter after the first is a variable
                     // name to allocate, not to look up.
-                    if (declaracaoVariavel && (num != 0))
+                    if (declaracaoVariavel && (numParametro != 0))
                     {
-                        flag5 = true;
-                        flag4 = true;
+                        isVariavel = true;
+                        declarando = true;
                     }
-                    if (num == 0)
+                    if (numParametro == 0)
                     {
-                        if (!flag5)
+                        if (!isVariavel)
                         {
                             if (flagFunction)
                             {
-                                this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { this.FindSetFunction(str), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                                this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { this.FindSetFunction(valor), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                             }
                             else
                             {
-                                this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { str, this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                                this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { valor, this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                             }
                         }
-                        else if (!flag4)
+                        else if (!declarando)
                         {
                             // The first parameter is only ever looked up here, never allocated,
-                            // because flag4 can be true only for later parameters.
-                            this.COMP_SOURCE.AppendFormat("$({0}){1}{2}{3}{4}", new object[] { this.FindSetVariable(_variable, flag4, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                            // because declarando can be true only for later parameters.
+                            this.COMP_SOURCE.AppendFormat("$({0}){1}{2}{3}{4}", new object[] { this.FindSetVariable(_variable, declarando, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                         }
                         else
                         {
-                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { this.FindSetVariable(_variable, flag4, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}", new object[] { this.FindSetVariable(_variable, declarando, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                         }
                     }
-                    else if (!flag5)
+                    else if (!isVariavel)
                     {
                         if (flagFunction)
                         {
-                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetFunction(str), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetFunction(valor), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                         }
                         else
                         {
-                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, str, this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                            this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, valor, this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                         }
                     }
-                    else if (!flag4)
+                    else if (!declarando)
                     {
-                        this.COMP_SOURCE.AppendFormat("{0}$({1}){2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetVariable(_variable, flag4, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                        this.COMP_SOURCE.AppendFormat("{0}$({1}){2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetVariable(_variable, declarando, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                     }
                     else
                     {
-                        this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetVariable(_variable, flag4, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
+                        this.COMP_SOURCE.AppendFormat("{0}{1}{2}{3}{4}{5}", new object[] { this.ASPAS, this.FindSetVariable(_variable, declarando, type), this.ASPAS, this.WHITE_SPACE, this.FIM_VALUE, this.WHITE_SPACE });
                     }
-                    num++;
+                    numParametro++;
                 }
             }
-            if (flag2)
-            {
-                this.COMP_SOURCE.AppendFormat("{0}{1}", this.FIM_COMANDO, this.WHITE_SPACE);
-            }
+            this.COMP_SOURCE.AppendFormat("{0}{1}", this.FIM_COMANDO, this.WHITE_SPACE);
         }
     }
 }
