@@ -22,7 +22,7 @@ namespace BRIVONOR.TCPIP
 		private bool _isSSL=false;
 		private string _certificatename="";
 		
-		private int qtde_transacaoes=0;
+		private int qtde_transacoes=0;
 		private int totalBytesEnviados =0;
 		private int totalBytesRecebidos =0;
 		private int qtde_transacoesOK=0;
@@ -180,7 +180,7 @@ namespace BRIVONOR.TCPIP
 			ClienteWALKHost Client=(ClienteWALKHost)clientes[SocketNumber];
 			if(Client==null)
 			{
-				qtde_transacaoes++;
+				qtde_transacoes++;
 				
 				Client=new ClienteWALKHost();
 				Client._horaConexao=DateTime.Now;
@@ -194,7 +194,7 @@ namespace BRIVONOR.TCPIP
                 Client._bytesEnviados = 0;
                 Client._bytesRecebidos = 0;
                 Client.ConexaoFechada=false;
-                Client._numTransacao = qtde_transacaoes;
+                Client._numTransacao = qtde_transacoes;
                 Client._resposta = "";
                 Client._erros = "";
                 clientes[SocketNumber] = Client;
@@ -331,7 +331,7 @@ namespace BRIVONOR.TCPIP
 		public void Stats( ref int _qtde_transacoes, ref int _qtde_transacoesOK, ref int _qtde_transacoesERRO, ref int qtde_sockets , ref int _totalBytesEnviados, ref int _totalBytesRecebidos)
 		{
 			qtde_sockets = clientes.Count;
-			_qtde_transacoes = this.qtde_transacaoes;
+			_qtde_transacoes = this.qtde_transacoes;
 			_qtde_transacoesOK = this.qtde_transacoesOK;
 			_qtde_transacoesERRO = this.qtde_transacoesERRO;
 			_totalBytesEnviados = this.totalBytesEnviados;		

@@ -36,7 +36,7 @@ namespace BRIVONOR.TCPIP
 
         string _caminhoAplicativos = "";
 
-        int qtde_transacaoes = 0;
+        int qtde_transacoes = 0;
 
         int totalBytesEnviados = 0;
 
@@ -225,7 +225,7 @@ namespace BRIVONOR.TCPIP
 
             if (cli == null)
             {
-                qtde_transacaoes++;
+                qtde_transacoes++;
 
                 cli = new Cliente();
 
@@ -251,7 +251,7 @@ namespace BRIVONOR.TCPIP
                 cli._erros = "";
                 cli.ConexaoFechada = false;
                 cli._status = Cliente.STATUS.IDLE;
-                cli._numTransacao = qtde_transacaoes;
+                cli._numTransacao = qtde_transacoes;
 
 
 
@@ -455,7 +455,7 @@ namespace BRIVONOR.TCPIP
             ref int _totalBytesEnviados, ref int _totalBytesRecebidos)
         {
             qtde_sockets = clientes.Count;
-            _qtde_transacoes=qtde_transacaoes;
+            _qtde_transacoes=qtde_transacoes;
             _qtde_transacoesOK = qtde_transacoesOK;
             _qtde_transacoesERRO = qtde_transacoesERRO;
             
