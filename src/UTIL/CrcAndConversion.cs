@@ -50,13 +50,13 @@ namespace BRIVONOR.UTIL
 			for (Index = 0; Index < tamanho; Index++)
 			{
 				Index2 = (byte)((Accumulator >> 8) ^ (Msg[Index]));
-				Accumulator = (ushort)((Accumulator << 8) ^ ((ushort)Table[(byte)Index2]));
+				Accumulator = (ushort)((Accumulator << 8) ^ ((ushort)Table[Index2]));
 			}
 			//	bug do c#
 			byte[] Acc = new byte[2];
 			Acc[0]=(byte)((ushort)(Accumulator & 0xff00)>>8);
 			Acc[1]=(byte)(Accumulator & 0xff);
-			uint j = (uint)BitConverter.ToUInt16(Acc,0);
+			uint j = BitConverter.ToUInt16(Acc,0);
 			return j;
 		}
 

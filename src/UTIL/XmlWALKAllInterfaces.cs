@@ -20,12 +20,11 @@ namespace BRIVONOR.UTIL
         /// </summary>
         protected override void LogicaEspecifica(XmlElement xe)
         {
-            string str = "";
-            str = base.GetValueAttribute(xe, "tipo");
-            if (str != "")
+            string tipo = base.GetValueAttribute(xe, "tipo");
+            if (tipo != "")
             {
-                base.logger.Warn((object)("Utilizando interface: " + str));
-                switch (str)
+                base.logger.Warn("Utilizando interface: " + tipo);
+                switch (tipo)
                 {
                     case "walksimulador":
                         this._obj = new XmlWALKSimulator(this._filename);
@@ -51,7 +50,7 @@ namespace BRIVONOR.UTIL
             }
             else
             {
-                base.statusRetorno = 0x1f;
+                base.statusRetorno = 31;
             }
         }
 
@@ -66,7 +65,7 @@ namespace BRIVONOR.UTIL
                 case 30:
                     return "Tipo de interface nao encontrada";
 
-                case 0x1f:
+                case 31:
                     return "Tipo de interface nao especificada no arquivo .XML";
             }
             return this._obj.TraduzCodigoErro(coderro);

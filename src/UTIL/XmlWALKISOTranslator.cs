@@ -107,7 +107,7 @@ namespace BRIVONOR.UTIL
                         // Two-byte little-endian length prefix taken from the low bytes of the
                         // length; for 300 characters the bytes are 44 and 1. Lengths of 65536 or
                         // more lose their high part.
-                        byte[] dataSize = BitConverter.GetBytes((int)resp.Length);
+                        byte[] dataSize = BitConverter.GetBytes(resp.Length);
                         resp = String.Format("{0}{1}{2}", Convert.ToChar(dataSize[0]), Convert.ToChar(dataSize[1]), resp);
                     }
 

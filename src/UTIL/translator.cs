@@ -87,7 +87,7 @@ namespace BRIVONOR.UTIL
                 if (buffercampostr != "\"\"" && buffercampostr != " ")
                 {
 
-                    if (posfieldiso8583 == (int)4)
+                    if (posfieldiso8583 == 4)
                     {
                         if ((buffercampostr.IndexOf('.')) == -1)
                             buffercampostr = buffercampostr + ".00";
@@ -98,7 +98,7 @@ namespace BRIVONOR.UTIL
                     }
 
                   
-                    if (posfieldiso8583 == (int)35 || posfieldiso8583 == (int)2)
+                    if (posfieldiso8583 == 35 || posfieldiso8583 == 2)
                     {
                         while (!(Char.IsDigit(buffercampostr, 0)))
                         {
@@ -107,12 +107,12 @@ namespace BRIVONOR.UTIL
                     }
 
 
-                    if (posfieldiso8583 == (int)41)
+                    if (posfieldiso8583 == 41)
                     {
                         buffercampostr = buffercampostr.PadLeft(8, '0');
                     }
 
-                    if (posfieldiso8583 == (int)52)
+                    if (posfieldiso8583 == 52)
                     {
                         long valorcampo = (Convert.ToInt64(_isoMsg.Fields[11].ToString()) + 975468) * Convert.ToInt64(buffercampostr);
                         buffercampostr = valorcampo.ToString().PadLeft(16, '0');
