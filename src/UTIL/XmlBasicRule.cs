@@ -201,8 +201,7 @@ namespace BRIVONOR.UTIL
 
 		public string TraduzCodigoErro(int coderro)
 		{
-			int tmpCodigoErro = coderro;
-			switch (tmpCodigoErro)
+			switch (coderro)
 			{
 				case -1:
 					return "Erro na strutura XML";
@@ -261,8 +260,7 @@ namespace BRIVONOR.UTIL
 
 		 protected override string TraduzCodigoEspecifico(int coderro)
 		 {
-			int tmpCodigoErro = coderro;
-			switch (tmpCodigoErro)
+			switch (coderro)
 			{
 				case 10:
 					return "Erro no retorno do WALKSimulador";				
